@@ -116,7 +116,7 @@ namespace Torritix.Obviria.ServiceShell.Proxy
         /// Gets the web proxy to used for network communications.
         /// Priority is ProxyInfoFromApi > DefaultProxy > CustomProxySettings
         /// </summary>
-        public static WebProxy GetAutoSelectedWebProxy(Uri uri, ProxyInfo proxyInfo)
+        public static WebProxy GetAutoSelectedWebProxy(Uri uri, ProxyInfo proxyInfo = null)
         {
             WebProxy webProxy = null;
             // The caller's proxyInfo is replaced by the chosen one, which may be null.
