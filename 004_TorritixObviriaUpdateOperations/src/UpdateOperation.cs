@@ -1099,12 +1099,12 @@ namespace Torritix.Obviria.Update.Operations
               var message = $"Package '{package.Name}' filesize check failed ({package.FileSize})/ Actual ({fileInfo.Length}).";
               _Logger.Warn(message);
               _Logger.ActivityNormal(ApplicationName, message);
-              // Error flags accumulate; the result code reflects the last check that failed, with
-              // signature failure taking precedence over hash failure.
+              // Error flags accumulate; the result code reflects the last check that failed (size
+              // gives DownloadFailure), signature failure taking precedence over hash failure.
               result |= UpdateOperationFileErrors.FileSizeError;
             }
 
-            var resultCode = DownloadResultCode.Success;
+            var resultCode = result == UpdateOperationFileErrors.NoError ? DownloadResultCode.Success : DownloadResultCode.DownloadFailure;
 
             _Logger.Info($"Verifying package check sum: {fileLocal}");
 

@@ -42,6 +42,7 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         {
             _clientConfiguration = new MessageClientConfiguration
             {
+                FolderPath = config.FolderPath,
                 ApiKey = config.ApiKey,
                 ApplicationVersion = config.ApplicationVersion,
                 SecretKey = config.SecretKey,

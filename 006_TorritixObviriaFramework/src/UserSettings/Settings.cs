@@ -43,6 +43,15 @@ namespace Torritix.Obviria.UserSettings.Configuration
 
         public string TelemetryHoldingDirectory { get; set; } = XmlStore.DataPath("Telemetry");
 
+        /// <summary>
+        /// Where telemetry events are posted, with the key pair the telemetry service gives.
+        /// </summary>
+        public string TelemetryEndPoint { get; set; } = "https://tm-sdk.platinumai.net";
+
+        public string TelemetryApiKey { get; set; }
+
+        public string TelemetrySecretKey { get; set; }
+
         public string BIOSPassword { get; set; }
 
         public string DownloadPath { get; set; } = XmlStore.DataPath("Downloads");
@@ -50,6 +59,11 @@ namespace Torritix.Obviria.UserSettings.Configuration
         public string PluginDownloadPath { get; set; } = XmlStore.DataPath("Plugins");
 
         public string CatalogsPath { get; set; } = XmlStore.DataPath("Catalogs");
+
+        /// <summary>
+        /// Where the index catalog is downloaded from; the system catalogs it names are relative to it.
+        /// </summary>
+        public string IndexCatalogUri { get; set; } = "https://downloads.vendor.example/catalog/CatalogIndex.xml";
     }
 
     public class CustomProxySettings
