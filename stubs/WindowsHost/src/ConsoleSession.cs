@@ -2,7 +2,6 @@
 // here the logged-on users are those `who` lists, and a message is written to their terminals.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 
@@ -25,16 +24,16 @@ namespace Torritix.Obviria.Interop
         /// </summary>
         private static List<string> Terminals()
         {
-            using (var who = Process.Start(new ProcessStartInfo("who") { UseShellExecute = false, RedirectStandardOutput = true }))
+            var terminals = new List<string>();
+            Tool.Run("who", line =>
             {
-                var output = who.StandardOutput.ReadToEnd();
-                who.WaitForExit();
-                return output.Split('\n')
-                    .Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                    .Where(fields => fields.Length > 1)
-                    .Select(fields => fields[1])
-                    .ToList();
-            }
+                var fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length > 1)
+                {
+                    terminals.Add(fields[1]);
+                }
+            });
+            return terminals;
         }
 
         private static bool TryWrite(string terminal, string text)

@@ -1,4 +1,4 @@
-// Runs the Linux tools that stand in for Windows facilities (osslsigncode, cabextract).
+// Runs the Linux tools that stand in for Windows facilities (osslsigncode, cabextract, who).
 using System;
 using System.Diagnostics;
 using System.Linq;
