@@ -34,19 +34,19 @@ namespace Torritix.Obviria.ServiceShell
             var operation = new AdrOperation(ServiceCfg.UpdateScheduler.AppInfo, false, null, cab);
             var run = Task.Run(() => (DriverRestoreApplyResult)operation.Run(CancellationToken.None));
             string last = null;
-            while (!run.Wait(200))
-            {
-                var progress = operation.GetProgress();
-                var line = $"{progress.Stage} {progress.ItemName} {progress.Completion:P0}";
-                if (line != last)
-                {
-                    Console.WriteLine(line);
-                    last = line;
-                }
-            }
-
             try
             {
+                while (!run.Wait(50))
+                {
+                    var progress = operation.GetProgress();
+                    var line = $"{progress.Stage} {progress.ItemName} {progress.Completion:P0}";
+                    if (line != last)
+                    {
+                        Console.WriteLine(line);
+                        last = line;
+                    }
+                }
+
                 var result = run.Result;
                 Console.WriteLine($"Driver library of {result.TimeStamp:s}, reboot required: {result.IsRebootRequired}");
                 foreach (var driver in result.Results)
