@@ -119,7 +119,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
         private static List<DeviceMatch<PdkCatalogUpdate>> MatchPdkCatalog(LegacyDcuConfig config, Func<PdkCatalogUpdate, bool> filter)
         {
-            var ignored = config.IgnoreCustomLists ? new List<string>() : XmlStore.Load<IgnoreListData>("IgnoreList.xml").Updates.Select(item => item.ReleaseId).ToList();
+            var ignored = config.IgnoreCustomLists ? new List<string>() : XmlStore.Load<IgnoreListData>(IgnoreList.FileName).Updates.Select(item => item.ReleaseId).ToList();
             var updates = XmlSerialized.LoadFromFile<PdkCatalog>(config.PdkCatalogFilePath).Updates;
 
             return Match(updates.Where(update => filter(update) && !ignored.Contains(update.ReleaseId)), config);

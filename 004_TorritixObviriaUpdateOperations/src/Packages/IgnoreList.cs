@@ -10,7 +10,7 @@ namespace Torritix.Obviria.Update.Custom
     /// </summary>
     public static class IgnoreList
     {
-        private const string FileName = "IgnoreList.xml";
+        internal const string FileName = "IgnoreList.xml";
         private static readonly object _Lock = new object();
 
         public static void RememberInstalledUpdate(string releaseId, bool installed, DateTime when)
