@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
@@ -25,21 +24,24 @@ namespace Torritix.Tests
     {
         private const string Url = "http://dl.test/f.exe";
         private readonly TestData _data = new TestData();
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly LoopbackServer _server;
         private readonly BlockingCollection<string> _received = new BlockingCollection<string>();
 
         public TelemetryTests()
         {
-            var port = FreePort();
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            Settings.General.TelemetryEndPoint = $"http://127.0.0.1:{port}/events";
-            Task.Run(Serve);
+            _server = new LoopbackServer(context =>
+            {
+                using (var reader = new StreamReader(context.Request.InputStream))
+                {
+                    _received.Add(reader.ReadToEnd());
+                }
+            });
+            Settings.General.TelemetryEndPoint = new Uri(_server.BaseUri, "events").AbsoluteUri;
         }
 
         public void Dispose()
         {
-            _listener.Close();
+            _server.Dispose();
             _data.Dispose();
         }
 
@@ -99,7 +101,7 @@ namespace Torritix.Tests
         [Fact]
         public void FailingProxyIsDroppedAndEventsArrive()
         {
-            using (var eventing = Eventing(true, new WebProxy($"http://127.0.0.1:{FreePort()}")))
+            using (var eventing = Eventing(true, new WebProxy($"http://127.0.0.1:{LoopbackServer.FreePort()}")))
             {
                 eventing.SendDownloadStartedEvent(Url, "f.exe", "R1");
                 Assert.Contains("DownloadStarted", Receive(1).Keys);
@@ -135,38 +137,6 @@ namespace Torritix.Tests
         private static PlatinumEventing Eventing(bool consent, WebProxy proxy = null)
         {
             return new PlatinumEventing("DU", "1.0", Settings.General.TelemetryHoldingDirectory, proxy, consent, 5);
-        }
-
-        private static int FreePort()
-        {
-            var socket = new TcpListener(IPAddress.Loopback, 0);
-            socket.Start();
-            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
-            socket.Stop();
-            return port;
-        }
-
-        private async Task Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                using (var reader = new StreamReader(context.Request.InputStream))
-                {
-                    _received.Add(reader.ReadToEnd());
-                }
-
-                context.Response.Close();
-            }
         }
 
         /// <summary>

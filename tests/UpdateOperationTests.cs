@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -31,7 +30,7 @@ namespace Torritix.Tests
     {
         private static readonly string _Path = Environment.GetEnvironmentVariable("PATH");
         private readonly TestData _data = new TestData();
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly LoopbackServer _server;
         private readonly Dictionary<string, byte[]> _served = new Dictionary<string, byte[]>();
         private readonly string _dups;
         private readonly Uri _base;
@@ -41,18 +40,24 @@ namespace Torritix.Tests
         {
             _dups = Path.Combine(_data.Folder, "dups");
             Machine();
-            var socket = new TcpListener(IPAddress.Loopback, 0);
-            socket.Start();
-            _base = new Uri($"http://127.0.0.1:{((IPEndPoint)socket.LocalEndpoint).Port}/");
-            socket.Stop();
-            _listener.Prefixes.Add(_base.AbsoluteUri);
-            _listener.Start();
-            Task.Run(Serve);
+            _server = new LoopbackServer(context =>
+            {
+                Interlocked.Increment(ref _requests);
+                if (_served.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out var content))
+                {
+                    context.Response.OutputStream.Write(content, 0, content.Length);
+                }
+                else
+                {
+                    context.Response.StatusCode = 404;
+                }
+            });
+            _base = _server.BaseUri;
         }
 
         public void Dispose()
         {
-            _listener.Close();
+            _server.Dispose();
             Environment.SetEnvironmentVariable("TORRITIX_MACHINE", null);
             Environment.SetEnvironmentVariable("TORRITIX_TRUSTED_ROOTS", null);
             Environment.SetEnvironmentVariable("PATH", _Path);
@@ -340,34 +345,6 @@ namespace Torritix.Tests
             }
 
             return package;
-        }
-
-        private async Task Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                Interlocked.Increment(ref _requests);
-                if (_served.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out var content))
-                {
-                    context.Response.OutputStream.Write(content, 0, content.Length);
-                }
-                else
-                {
-                    context.Response.StatusCode = 404;
-                }
-
-                context.Response.Close();
-            }
         }
     }
 }
