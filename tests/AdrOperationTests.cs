@@ -15,7 +15,7 @@ namespace Torritix.Tests
     /// </summary>
     public sealed class AdrOperationTests : IDisposable
     {
-        private const string Model = "Latitude 7490";
+        private const string Model = "Torritix Book 14";
         private readonly TestData _data = new TestData();
         private readonly string _currentDirectory = Environment.CurrentDirectory;
 
@@ -67,7 +67,7 @@ namespace Torritix.Tests
         {
             var cab = kind == "missing"
                 ? Path.Combine(_data.Folder, "absent.cab")
-                : Cab(kind == "other model" ? "Precision 5550" : Model, kind != "unsigned");
+                : Cab(kind == "other model" ? "Torritix Station 5" : Model, kind != "unsigned");
 
             var error = Assert.Throws<Exception>(() => Run(cab));
 

@@ -26,7 +26,7 @@ namespace Torritix.Tests
         public void WindowsManagementAnswersFromTheMachine()
         {
             var machine = Path.GetTempFileName();
-            File.WriteAllText(machine, "<Machine><ComputerSystem Model=\"OptiPlex 7070\" /><BIOS SerialNumber=\"9ZT3F22\" /><SystemEnclosure ChassisTypes=\"3 6\" /></Machine>");
+            File.WriteAllText(machine, "<Machine><ComputerSystem Model=\"Torritix Tower 7\" /><BIOS SerialNumber=\"9ZT3F22\" /><SystemEnclosure ChassisTypes=\"3 6\" /></Machine>");
             Environment.SetEnvironmentVariable("TORRITIX_MACHINE", machine);
             try
             {
@@ -41,7 +41,7 @@ namespace Torritix.Tests
                     new ServiceHandler<IWin32_SystemEnclosure>(principal).ExecuteCommand(T => enclosures = T.Get(), 1);
                 });
 
-                Assert.Equal("OptiPlex 7070", system.Model);
+                Assert.Equal("Torritix Tower 7", system.Model);
                 Assert.Equal("9ZT3F22", bios.SerialNumber);
                 Assert.Equal(new[] { Chassis.Desktop, Chassis.Mini_Tower }, enclosures.Single().ChassisTypes);
             }

@@ -312,7 +312,7 @@ namespace Torritix.Tests
         {
             var file = Path.Combine(_data.Folder, "Machine.xml");
             new XElement("Machine",
-                new XElement("ComputerSystem", new XAttribute("Model", "Latitude 7490"), new XAttribute("SystemId", "0817")),
+                new XElement("ComputerSystem", new XAttribute("Model", "Torritix Book 14"), new XAttribute("SystemId", "0817")),
                 new XElement("Battery", new XAttribute("AdapterConnected", adapter)),
                 new XElement("EncryptableVolume", new XAttribute("ProtectionOn", bitLocker)),
                 new XElement("Tpm", new XAttribute("InUse", tpm)),
