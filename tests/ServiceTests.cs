@@ -53,6 +53,40 @@ namespace Torritix.Tests
         }
 
         [Fact]
+        public void VolumesAndOperatingSystemAnswerAndRebootIsRecorded()
+        {
+            using (var data = new TestData())
+            {
+                var machine = Path.Combine(data.Folder, "Machine.xml");
+                File.WriteAllText(machine, "<Machine><EncryptableVolume DriveLetter=\"C:\" ProtectionOn=\"true\" /><EncryptableVolume DriveLetter=\"D:\" ProtectionOn=\"false\" />"
+                    + "<OperatingSystem Caption=\"Microsoft Windows 11 Pro\" Version=\"10.0.22631\" /></Machine>");
+                Environment.SetEnvironmentVariable("TORRITIX_MACHINE", machine);
+                try
+                {
+                    var principal = ServiceFactoryPool.Get("WindowsManagement.Principal");
+                    Win32_EncryptableVolumeModel[] volumes = null, letters = null;
+                    Win32_OperatingSystemModel system = null, version = null;
+                    Hosted<WindowsManagementService>(() =>
+                    {
+                        new ServiceHandler<IWin32_EncryptableVolume>(principal).ExecuteCommand(T => { volumes = T.Get(); letters = T.Get(new[] { "DriveLetter" }); }, 1);
+                        new ServiceHandler<IWin32_OperatingSystem>(principal).ExecuteCommand(T => { system = T.Get(); version = T.Get(new[] { "Version" }); T.Reboot(); }, 1);
+                    });
+
+                    Assert.Equal(new[] { "C:|1", "D:|0" }, volumes.Select(v => v.DriveLetter + "|" + v.ProtectionStatus));
+                    Assert.Equal(new[] { "C:|", "D:|" }, letters.Select(v => v.DriveLetter + "|" + v.ProtectionStatus));
+                    Assert.Equal("Microsoft Windows 11 Pro|10.0.22631", system.Caption + "|" + system.Version);
+                    Assert.Equal("|10.0.22631", version.Caption + "|" + version.Version);
+                    var reboot = Assert.Single(XElement.Load(Path.Combine(data.Folder, "Reboots.xml")).Elements("Reboot"));
+                    Assert.InRange(DateTime.Now - (DateTime)reboot.Attribute("Time"), TimeSpan.Zero, TimeSpan.FromMinutes(1));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("TORRITIX_MACHINE", null);
+                }
+            }
+        }
+
+        [Fact]
         public void HistoryIsTheActivityLogOldestFirst()
         {
             using (new TestData())

@@ -73,10 +73,23 @@ namespace Torritix.Obviria.WindowsManagement
     [DataContract(Namespace = "Torritix.WindowsManagement")]
     public class Win32_EncryptableVolumeModel
     {
+        [DataMember]
+        public string DriveLetter { get; set; }
+
+        /// <summary>
+        /// As WMI reports it: 0 when protection is off, 1 when it is on.
+        /// </summary>
+        [DataMember]
+        public uint? ProtectionStatus { get; set; }
     }
 
     [DataContract(Namespace = "Torritix.WindowsManagement")]
     public class Win32_OperatingSystemModel
     {
+        [DataMember]
+        public string Caption { get; set; }
+
+        [DataMember]
+        public string Version { get; set; }
     }
 }

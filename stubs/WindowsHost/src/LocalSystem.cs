@@ -32,24 +32,32 @@ namespace Torritix.Obviria.FrameworkCore
         {
             try
             {
-                // The data folder as the service's stores find it (TORRITIX_DATA, else %ProgramData%).
-                var folder = Environment.GetEnvironmentVariable("TORRITIX_DATA");
-                if (string.IsNullOrEmpty(folder))
-                {
-                    folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "UpdateService");
-                }
-
-                Directory.CreateDirectory(folder);
-                var file = Path.Combine(folder, "RestorePoints.xml");
-                var points = File.Exists(file) ? XElement.Load(file) : new XElement("RestorePoints");
-                points.Add(new XElement("RestorePoint", new XAttribute("Description", description), new XAttribute("Time", DateTime.Now)));
-                points.Save(file);
+                Record("RestorePoints.xml", new XElement("RestorePoint", new XAttribute("Description", description), new XAttribute("Time", DateTime.Now)));
                 return true;
             }
             catch (Exception)
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Adds the entry to the named record file in the service's data folder.
+        /// </summary>
+        internal static void Record(string fileName, XElement entry)
+        {
+            // The data folder as the service's stores find it (TORRITIX_DATA, else %ProgramData%).
+            var folder = Environment.GetEnvironmentVariable("TORRITIX_DATA");
+            if (string.IsNullOrEmpty(folder))
+            {
+                folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "UpdateService");
+            }
+
+            Directory.CreateDirectory(folder);
+            var file = Path.Combine(folder, fileName);
+            var entries = File.Exists(file) ? XElement.Load(file) : new XElement(entry.Name + "s");
+            entries.Add(entry);
+            entries.Save(file);
         }
     }
 }
