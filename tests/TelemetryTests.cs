@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using Torritix.Obviria.UpdateTelemetry.Platinum;
+using Torritix.Obviria.UpdateTelemetry.Telemetry;
 using Torritix.Obviria.UserSettings.Configuration;
 using Xunit;
 
@@ -52,7 +53,7 @@ namespace Torritix.Tests
             {
                 eventing.SendDownloadStartedEvent(Url, "f.exe", "R1");
                 eventing.SendDownloadFailedEvent("DownloadError", null, "f.exe", "10", "R1", Url);
-                eventing.SendDownloadCompletedEvent("f.exe", "ab12", "R1", Url);
+                eventing.SendDownloadCompletedEvent("f.exe", "", "R1", Url);
                 eventing.SendUpdateStartedEvent("N/A", "Driver", "R1", "N/A");
                 eventing.SendUpdateCompletedEvent("N/A", "Driver", "R1", "N/A", "0", "N/A");
                 eventing.SendUpdateFailedEvent("N/A", "Driver", "R1", "N/A", "5", "N/A");
@@ -60,7 +61,7 @@ namespace Torritix.Tests
                 const string App = ";AppName=DU;AppVersion=1.0";
                 Assert.Equal($"Url={Url};File=f.exe;ReleaseId=R1" + App, events["DownloadStarted"]);
                 Assert.Equal($"Error=DownloadError;Hash=N/A;File=f.exe;Size=10;ReleaseId=R1;Url={Url}" + App, events["DownloadFailed"]);
-                Assert.Equal($"File=f.exe;Hash=ab12;ReleaseId=R1;Url={Url}" + App, events["DownloadCompleted"]);
+                Assert.Equal($"File=f.exe;Hash=N/A;ReleaseId=R1;Url={Url}" + App, events["DownloadCompleted"]);
                 Assert.Equal("SessionId=N/A;UpdateType=Driver;ReleaseId=R1;Version=N/A" + App, events["UpdateStarted"]);
                 Assert.Equal("SessionId=N/A;UpdateType=Driver;ReleaseId=R1;Version=N/A;ExitCode=0;Details=N/A" + App, events["UpdateCompleted"]);
                 Assert.Equal("SessionId=N/A;UpdateType=Driver;ReleaseId=R1;Version=N/A;ExitCode=5;Details=N/A" + App, events["UpdateFailed"]);
@@ -85,9 +86,10 @@ namespace Torritix.Tests
             SynchronizationContext.SetSynchronizationContext(context);
             try
             {
-                using (var eventing = Eventing(true))
+                var config = new PlatinumConfiguration { WebSvcEndPoint = Settings.General.TelemetryEndPoint, FolderPath = Settings.General.TelemetryHoldingDirectory, Timeout = 5 };
+                using (var provider = new PlatinumProvider(config))
                 {
-                    eventing.SendDownloadStartedEvent("", "f.exe", "R1");
+                    provider.Send(new DownloadStarted("", "f.exe", "R1") { AppName = "DU", AppVersion = "1.0" });
                 }
             }
             finally

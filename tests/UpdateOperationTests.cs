@@ -14,6 +14,7 @@ using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Notifications;
 using Torritix.Obviria.Update;
 using Torritix.Obviria.Update.Custom;
+using Torritix.Obviria.Update.Operations;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.Common;
 using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer.UpdateObjects;
@@ -23,8 +24,8 @@ using Xunit;
 namespace Torritix.Tests
 {
     /// <summary>
-    /// UpdateOperation's download, install, applicability, progress and reboot jobs, through
-    /// TestOperation; packages are served by a loopback listener.
+    /// UpdateOperation's update run through ApplyUpdatesOperation, and its download, install,
+    /// applicability, progress and reboot rules through TestOperation; packages are served by a loopback listener.
     /// </summary>
     public sealed class UpdateOperationTests : IDisposable
     {
@@ -65,15 +66,23 @@ namespace Torritix.Tests
         }
 
         [Fact]
-        public void RunDownloadsVerifiesAndInstallsAPackage()
+        public void UpdateRunInstallsTheApplicableSignedPackagesAndRecordsTheCheck()
         {
-            var package = Served("R1", Signed(Dups.Exe(1, 0)));
-            var result = (UpdatesApplyResult)new TestOperation(package).Run(CancellationToken.None);
-            var applied = Assert.Single(result.Results);
-            Assert.Equal(ApplyResultCode.Success, applied.Code);
-            Assert.Equal(Path.Combine(Settings.General.DownloadPath, "R1.exe"), applied.UpdateComponent.File);
-            Assert.Equal(new[] { "/s /f /l=" + Updates.DefaultLogPath(package) }, File.ReadAllLines(applied.UpdateComponent.File + ".args"));
-            Assert.False(File.Exists(applied.UpdateComponent.File));
+            var exe = Signed(Dups.Exe(1, 0));
+            var updates = new[] { "R1", "R2" }.Select(id => Served(id, exe)).Select(package => new XElement("Update",
+                new XAttribute("ReleaseId", package.ReleaseId), new XAttribute("Name", package.Name), new XAttribute("VendorVersion", "12.16.0.0"),
+                new XAttribute("ReleaseDate", "2024-01-01"), new XAttribute("Category", "Driver"), new XAttribute("ComponentType", "Driver"),
+                new XAttribute("Path", package.File), new XAttribute("Size", package.FileSize), new XAttribute("HashValue", package.HashValue),
+                new XAttribute("HashAlgorithm", "MD5"), new XElement("ComponentId", @"PCI\VEN_8086&DEV_15D7")));
+            _served["CatalogIndex.xml"] = Encoding.UTF8.GetBytes("<CatalogIndex><System SystemId=\"0817\" PdkCatalog=\"Catalog.xml\" /></CatalogIndex>");
+            _served["Catalog.xml"] = Encoding.UTF8.GetBytes(new XElement("PdkCatalog", updates).ToString());
+            Settings.General.IndexCatalogUri = new Uri(_base, "CatalogIndex.xml").AbsoluteUri;
+            var before = DateTime.Now;
+
+            var result = (UpdatesApplyResult)new ApplyUpdatesOperation(ServiceCfg.UpdateScheduler.AppInfo, false).Run(CancellationToken.None);
+            Assert.Equal(new[] { "R1 Success", "R2 Success" }, result.Results.Select(item => item.UpdateComponent.ReleaseId + " " + item.Code).OrderBy(item => item));
+            Assert.Equal(new[] { "R1", "R2" }, File.ReadAllLines(Path.Combine(Settings.General.DownloadPath, "runs")).OrderBy(run => run));
+            Assert.InRange(new UpdateService().GetLastCheck(), before, DateTime.Now);
         }
 
         [Theory]

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Torritix.Obviria.Operations;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.Update;
 using Torritix.Obviria.Update.Operations;
@@ -9,15 +10,31 @@ namespace Torritix.Obviria.ServiceShell
 {
     /// <summary>
     /// The service's start: with no argument it hosts the service's endpoints until Enter;
-    /// "adr [cab path or URI]" runs the advanced driver restore and prints its progress and result.
+    /// "adr [cab path or URI]" runs the advanced driver restore and "update" finds, downloads and
+    /// installs the applicable updates, each printing its progress and result.
     /// </summary>
     internal static class Program
     {
         private static int Main(string[] args)
         {
+            // The verbs end through Environment.Exit: after their Task.Run, Mono's shutdown wait
+            // sometimes never returns.
             if (args.Length > 0 && args[0] == "adr")
             {
-                return RunAdr(args.Length > 1 ? new Uri(args[1], UriKind.RelativeOrAbsolute) : null);
+                Environment.Exit(RunAdr(args.Length > 1 ? new Uri(args[1], UriKind.RelativeOrAbsolute) : null));
+            }
+
+            if (args.Length > 0 && args[0] == "update")
+            {
+                Environment.Exit(Run<UpdatesApplyResult>(new ApplyUpdatesOperation(ServiceCfg.UpdateScheduler.AppInfo, false, null), "Update failed: ", result =>
+                {
+                    foreach (var item in result.Results)
+                    {
+                        Console.WriteLine($"  {item.UpdateComponent.Name} [{item.UpdateComponent.ReleaseId}]: {item.Code}");
+                    }
+
+                    Console.WriteLine($"Reboot required: {result.IsRebootRequired}");
+                }));
             }
 
             ServiceHosting.Run();
@@ -31,8 +48,22 @@ namespace Torritix.Obviria.ServiceShell
                 cab = new Uri(System.IO.Path.GetFullPath(cab.OriginalString));
             }
 
-            var operation = new AdrOperation(ServiceCfg.UpdateScheduler.AppInfo, false, null, cab);
-            var run = Task.Run(() => (DriverRestoreApplyResult)operation.Run(CancellationToken.None));
+            return Run<DriverRestoreApplyResult>(new AdrOperation(ServiceCfg.UpdateScheduler.AppInfo, false, null, cab), "Advanced driver restore failed: ", result =>
+            {
+                Console.WriteLine($"Driver library of {result.TimeStamp:s}, reboot required: {result.IsRebootRequired}");
+                foreach (var driver in result.Results)
+                {
+                    Console.WriteLine($"  {driver.DeviceName}: completed {driver.IsCompleted}, installed {driver.IsInstalled}, reboot {driver.IsRebootRequired}");
+                }
+            });
+        }
+
+        /// <summary>
+        /// Runs the operation, printing each new progress line, then its result; 1 with the message when it throws.
+        /// </summary>
+        private static int Run<TResult>(Operation operation, string failure, Action<TResult> print) where TResult : OperationResult
+        {
+            var run = Task.Run(() => (TResult)operation.Run(CancellationToken.None));
             string last = null;
             try
             {
@@ -47,18 +78,12 @@ namespace Torritix.Obviria.ServiceShell
                     }
                 }
 
-                var result = run.Result;
-                Console.WriteLine($"Driver library of {result.TimeStamp:s}, reboot required: {result.IsRebootRequired}");
-                foreach (var driver in result.Results)
-                {
-                    Console.WriteLine($"  {driver.DeviceName}: completed {driver.IsCompleted}, installed {driver.IsInstalled}, reboot {driver.IsRebootRequired}");
-                }
-
+                print(run.Result);
                 return 0;
             }
             catch (AggregateException ex)
             {
-                Console.WriteLine("Advanced driver restore failed: " + ex.InnerException.Message);
+                Console.WriteLine(failure + ex.InnerException.Message);
                 return 1;
             }
         }

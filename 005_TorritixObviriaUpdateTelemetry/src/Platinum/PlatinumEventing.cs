@@ -71,9 +71,9 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         }
 
         /// <summary>
-        /// A null value would make the event incomplete, which the provider refuses by throwing.
+        /// A null or empty value would make the event incomplete, which the provider refuses by throwing.
         /// </summary>
-        private static string Na(string value) => value ?? NotAvailable;
+        private static string Na(string value) => string.IsNullOrEmpty(value) ? NotAvailable : value;
 
         private T Stamp<T>(T telemetryEvent) where T : ITelemetryEvent
         {
