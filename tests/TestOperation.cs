@@ -15,25 +15,18 @@ using Xunit;
 namespace Torritix.Tests
 {
     /// <summary>
-    /// Opens UpdateOperation's jobs to the tests, for the client "Torritix Update"; Run downloads
-    /// its packages and applies them.
+    /// Opens UpdateOperation's jobs to the tests through the service's update operation, with its
+    /// stages, for the client "Torritix Update".
     /// </summary>
-    internal sealed class TestOperation : UpdateOperation
+    internal sealed class TestOperation : ApplyUpdatesOperation
     {
         private readonly List<TorritixUpdatePackageInfo> _packages;
 
         public TestOperation(params TorritixUpdatePackageInfo[] packages)
-            : base(new OperationRequest(new ApplicationInfo { Name = "Torritix Update" }, "Test"), null)
+            : base(new ApplicationInfo { Name = "Torritix Update" }, false)
         {
             _packages = packages.ToList();
         }
-
-        protected override StageWeight[] StagesToPerform { get; } =
-        {
-            new StageWeight(ProgressStage.InventoryCollection, 10),
-            new StageWeight(ProgressStage.WaitingForInventory, 30),
-            new StageWeight(ProgressStage.PreProcessing, 60)
-        };
 
         public List<UpdateComponentDownloadResult> DownloadAll() => Download(_packages, CancellationToken.None);
 
@@ -56,8 +49,6 @@ namespace Torritix.Tests
         public void Complete() => ReportOperationComplete();
 
         public void ScheduleReboot(bool consent, bool isRebootNeeded) => ScheduleRebootIfNeeded(consent, isRebootNeeded);
-
-        protected override OperationResult Main(CancellationToken cancellationToken) => Apply(Download(_packages, cancellationToken), cancellationToken);
     }
 
     /// <summary>
