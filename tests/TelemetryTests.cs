@@ -90,6 +90,7 @@ namespace Torritix.Tests
                 using (var provider = new PlatinumProvider(config))
                 {
                     provider.Send(new DownloadStarted("", "f.exe", "R1") { AppName = "DU", AppVersion = "1.0" });
+                    Assert.False(_received.TryTake(out _, 1000));
                 }
             }
             finally
@@ -97,7 +98,7 @@ namespace Torritix.Tests
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
 
-            Assert.IsType<MissingMemberException>(context.Caught);
+            Assert.Null(context.Caught);
         }
 
         [Fact]

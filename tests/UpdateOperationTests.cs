@@ -19,6 +19,7 @@ using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.Common;
 using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer.UpdateObjects;
 using Torritix.Obviria.UserSettings.Configuration;
+using Torritix.Obviria.Verification;
 using Xunit;
 
 namespace Torritix.Tests
@@ -88,6 +89,7 @@ namespace Torritix.Tests
         [Theory]
         [InlineData("size", DownloadResultCode.DownloadFailure, ApplyResultCode.PackageNotDownloaded)]
         [InlineData("hash", DownloadResultCode.FileHashFailure, ApplyResultCode.PackageHashFailed)]
+        [InlineData("hash algorithm", DownloadResultCode.FileHashFailure, ApplyResultCode.PackageHashFailed)]
         [InlineData("unsigned and hash", DownloadResultCode.FileSignatureFailure, ApplyResultCode.PackageVerifyFailed)]
         [InlineData("missing", DownloadResultCode.DownloadFailure, ApplyResultCode.PackageNotDownloaded)]
         public void FailedDownloadCheckDeletesThePackageAndSkipsIt(string fault, DownloadResultCode downloadCode, ApplyResultCode applyCode)
@@ -101,6 +103,10 @@ namespace Torritix.Tests
             else if (fault.EndsWith("hash"))
             {
                 package.HashValue = "00";
+            }
+            else if (fault == "hash algorithm")
+            {
+                package.HashAlgorithm = (HashType)99;
             }
             else if (fault == "missing")
             {
@@ -154,14 +160,18 @@ namespace Torritix.Tests
         [Fact]
         public void OthersInstallBySortOrderThenDependencyLevelsThenBios()
         {
-            var root = Dup("R5", "Driver");
-            root.IsDependency = true;
-            root.Dependencies = new UpdateDependencies { RequiredBy = { "R0" } };
+            var roots = new[] { "R5", "R7" }.Select(id => Dup(id, "Driver")).ToArray();
+            foreach (var root in roots)
+            {
+                root.IsDependency = true;
+                root.Dependencies = new UpdateDependencies { RequiredBy = { "R0" } };
+            }
+
             var dependent = Dup("R0", "Driver");
             dependent.HasDependency = true;
-            dependent.Dependencies = new UpdateDependencies { Requires = { "R5" } };
-            var result = new TestOperation().ApplyDownloaded(Dup("R6", "BIOS"), Dup("R2", "Application"), dependent, Dup("R4", "Driver"), root, Dup("R1", "Firmware"), Dup("R3", "Driver"));
-            Assert.Equal(new[] { "R3", "R4", "R1", "R2", "R5", "R0", "R6" }, Runs());
+            dependent.Dependencies = new UpdateDependencies { Requires = { "R5", "R7" } };
+            var result = new TestOperation().ApplyDownloaded(Dup("R6", "BIOS"), Dup("R2", "Application"), dependent, roots[1], Dup("R4", "Driver"), roots[0], Dup("R1", "Firmware"), Dup("R3", "Driver"));
+            Assert.Equal(new[] { "R3", "R4", "R1", "R2", "R5", "R7", "R0", "R6" }, Runs());
             Assert.All(result.Results, item => Assert.Equal(ApplyResultCode.Success, item.Code));
         }
 
@@ -212,10 +222,12 @@ namespace Torritix.Tests
             Assert.Empty(Runs());
         }
 
-        [Fact]
-        public void SelfUpdateWaitsForTheNextRunThenInstallsAndAsksForReboot()
+        [Theory]
+        [InlineData(0, ApplyResultCode.RebootRequired)]
+        [InlineData(1, ApplyResultCode.Failed)]
+        public void SelfUpdateWaitsForTheNextRunThenInstallsAndAsksForRebootOrStaysPending(int exitCode, ApplyResultCode installed)
         {
-            var self = Dup("R1", "Application");
+            var self = Dup("R1", "Application", exitCode);
             self.SharedModules = new List<string> { "107714" };
             var first = new TestOperation().ApplyDownloaded(self);
             Assert.Equal(ApplyResultCode.PendingReboot, Assert.Single(first.Results).Code);
@@ -224,9 +236,9 @@ namespace Torritix.Tests
             Assert.Equal(self, Assert.Single(PersistentPendingInstallUpdate.Get().PendingInstallUpdates));
 
             var followUp = new TestOperation().ApplyDownloaded(self);
-            Assert.Equal(ApplyResultCode.RebootRequired, Assert.Single(followUp.Results).Code);
+            Assert.Equal(installed, Assert.Single(followUp.Results).Code);
             Assert.Equal(new[] { "R1" }, Runs());
-            Assert.Empty(PersistentPendingInstallUpdate.Get().PendingInstallUpdates);
+            Assert.Equal(exitCode != 0, PersistentPendingInstallUpdate.Get().PendingInstallUpdates.Contains(self));
             Assert.Empty(ServiceCfg.UpdateScheduler.SelfUpdateInstalledReleaseIdArray);
         }
 

@@ -33,11 +33,13 @@ namespace Torritix.Obviria.ServiceShell.Proxy
             if (Settings.General.CustomProxySettings.UseDefaultProxy)
             {
                 Logger.Info("Getting default proxy...");
+                var processes = new Process[0];
                 try
                 {
                     // No explorer process is taken as no interactive user, and the search stops
                     // here without falling back to the custom server.
-                    var process = Process.GetProcessesByName("explorer").FirstOrDefault();
+                    processes = Process.GetProcessesByName("explorer");
+                    var process = processes.FirstOrDefault();
                     if (process == null)
                     {
                         Logger.Debug("Explorer.exe is not running or no user is logged on to system, bypassing proxy");
@@ -72,6 +74,13 @@ namespace Torritix.Obviria.ServiceShell.Proxy
                     // rather than trying the custom server.
                     Logger.Debug(ex.ToString());
                     return null;
+                }
+                finally
+                {
+                    foreach (var explorer in processes)
+                    {
+                        explorer.Dispose();
+                    }
                 }
             }
 

@@ -480,14 +480,13 @@ namespace Torritix.Obviria.Update.Operations
                     AbortWithException(new SystemNotSupportedException("Advanced Driver Restore: System not supported."), this.CleanUpWorkingFolder);
                 }
 
-                _Logger.Debug(string.Format("Driver cab found at [{0}]", _DriverCabSourceLocation));
-
                 this.ExitStage(ProgressStage.DriverLibraryConsolidation);
 
                 // The catalog base location carries no scheme, so https is prefixed; the package
                 // path is then resolved relative to it.
                 var baseLocation = new Uri(URL_SCHEME + driverLibraryCatalog.BaseLocation);
                 _DriverCabSourceLocation = new Uri(baseLocation, driverPackage.Path);
+                _Logger.Debug(string.Format("Driver cab found at [{0}]", _DriverCabSourceLocation));
             }
 
             // Without a catalog entry the download is identified in logs by the URI path.

@@ -377,12 +377,22 @@ namespace Torritix.Obviria.Update.Operations
 
               // The release ID is persisted before Install runs, so a self-update that restarts
               // the service is treated as installed on the next run instead of being launched
-              // again.
+              // again; one that returns without installing is unrecorded, reported and stays
+              // pending.
               selfUpdateInstalledReleaseIdSet.Add(update.ReleaseId);
 
               ServiceCfg.UpdateScheduler.SelfUpdateInstalledReleaseIdArray = selfUpdateInstalledReleaseIdSet.ToArray();
 
-              Install(new List<TorritixUpdatePackageInfo> { update }, cancellationToken);
+              var installResult = Install(new List<TorritixUpdatePackageInfo> { update }, cancellationToken).Single();
+
+              if (!new ApplyResultCodeUnit(installResult.Code).IsPackageInstalled)
+              {
+                selfUpdateInstalledReleaseIdSet.Remove(update.ReleaseId);
+
+                ServiceCfg.UpdateScheduler.SelfUpdateInstalledReleaseIdArray = selfUpdateInstalledReleaseIdSet.ToArray();
+
+                applyResults.Add(installResult);
+              }
             }
 
             var selfUpdatePackagesAlreadyInstalled = selfUpdatePackages.Where(item => selfUpdateInstalledReleaseIdSet.Contains(item.ReleaseId)).ToList();
@@ -792,8 +802,6 @@ namespace Torritix.Obviria.Update.Operations
         {
           int counter = 1;
           var dependencyUpdateOrder = new Dictionary<TorritixUpdatePackageInfo, int>();
-          // Add throws on a duplicate key, and the later Concat/ToDictionary also throws if a
-          // package already ordered by one root is reached from another.
           updateInstallOrder.Add(singleDependentUpdate, 0);
           _Logger.Debug(string.Format("The update {0} is added for installation, and its install order is 0", singleDependentUpdate.ReleaseId));
 
@@ -805,7 +813,9 @@ namespace Torritix.Obviria.Update.Operations
 
             if (dependencyUpdateOrder != null && dependencyUpdateOrder.Count > 0)
             {
-              updateInstallOrder = updateInstallOrder.Concat(dependencyUpdateOrder).ToDictionary(updatePkg => updatePkg.Key, updateInstallOrder => updateInstallOrder.Value);
+              // A package reached from several roots keeps its highest order, so it installs after
+              // every chain it requires.
+              updateInstallOrder = updateInstallOrder.Concat(dependencyUpdateOrder).GroupBy(updatePkg => updatePkg.Key).ToDictionary(updatePkg => updatePkg.Key, updateInstallOrder => updateInstallOrder.Max(order => order.Value));
             }
           }
         }
@@ -969,7 +979,9 @@ namespace Torritix.Obviria.Update.Operations
           }
           catch (Exception ex)
           {
-            _Logger.Info(string.Format("### Exception of type {0} was thrown ###\r\n{1}", ex.GetType().FullName, ex));
+            _Logger.Error(string.Format("### Exception of type {0} was thrown ###\r\n{1}", ex.GetType().FullName, ex));
+            applyResults.AddRange(packages.Where(item => item.PluginId.Equals(pluginHood.Plugin.UniqueID) && applyResults.All(result => result.UpdateComponent != item))
+              .Select(item => new UpdateComponentApplyResult(ApplyResultCode.Failed, item)));
           }
         }
       }
@@ -1121,6 +1133,8 @@ namespace Torritix.Obviria.Update.Operations
             catch (Exception ex)
             {
               _Logger.Error($"Error verifying Package '{package.Name}', [{ex.StackTrace}]");
+              result |= UpdateOperationFileErrors.HashError;
+              resultCode = DownloadResultCode.FileHashFailure;
             }
 
             _Logger.Info($"Verifying package signature: {fileLocal}");

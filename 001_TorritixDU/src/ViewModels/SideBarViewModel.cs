@@ -165,8 +165,7 @@ namespace Torritix.DU.ViewModels
         }
 
         /// <summary>
-        /// Returns an empty list rather than throwing when the service or the XML fails; entries
-        /// read before a failure are kept.
+        /// Returns null rather than throwing when the service or the XML fails.
         /// </summary>
         public List<LogEntry> GetHistory()
         {
@@ -195,7 +194,7 @@ namespace Torritix.DU.ViewModels
                 XDocument document = XDocument.Parse(xmlHistoryContent);
 
                 // A missing LogEntries root makes Element return null and throws, which ends up in
-                // the catch with an empty list.
+                // the catch.
                 var data = from h in document.Element("LogEntries").Elements("LogEntry")
                            select h;
 
@@ -232,6 +231,7 @@ namespace Torritix.DU.ViewModels
             catch (Exception ex)
             {
                 _logger.Error("Error Occurred.", ex);
+                historyList = null;
             }
             return historyList;
         }
@@ -241,7 +241,9 @@ namespace Torritix.DU.ViewModels
             try
             {
                 var history = GetHistory();
-                if (history.Count == 0)
+                if (history == null)
+                    LastInstallUpdates = DateTime.MaxValue;
+                else if (history.Count == 0)
                     LastInstallUpdates = DateTime.MinValue;
                 else
                 {

@@ -71,7 +71,7 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         }
 
         /// <summary>
-        /// A null or empty value would make the event incomplete, which the provider refuses by throwing.
+        /// A null or empty value would make the event incomplete, which the provider refuses.
         /// </summary>
         private static string Na(string value) => string.IsNullOrEmpty(value) ? NotAvailable : value;
 

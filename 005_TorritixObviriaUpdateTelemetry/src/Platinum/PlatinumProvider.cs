@@ -14,8 +14,8 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
     public class PlatinumProvider : ITelemetryProvider
     {
         /// <summary>
-        /// Message for the MissingMemberException thrown by every Send overload when the event
-        /// reports HasIncompleteData.
+        /// Message for the MissingMemberException thrown, and logged, by every Send overload when
+        /// the event reports HasIncompleteData.
         /// </summary>
         private const string IncompleteMessage = "Cannot send incomplete message.";
 
@@ -70,13 +70,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="updateStarted">The event object</param>
         public async void Send(UpdateStarted updateStarted)
         {
-            if (updateStarted.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (updateStarted.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 // ConfigureAwait(false) means the logging in the catch block does not need to
                 // resume on the caller's context.
                 await _client.LogEventAsync(updateStarted.EventTag, updateStarted.EventData).ConfigureAwait(false);
@@ -95,13 +95,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="updateFailed">The event object</param>
         public async void Send(UpdateFailed updateFailed)
         {
-            if (updateFailed.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (updateFailed.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 await _client.LogEventAsync(updateFailed.EventTag, updateFailed.EventData).ConfigureAwait(false);
 
             }
@@ -117,13 +117,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="updateCompleted">The event object</param>
         public async void Send(UpdateCompleted updateCompleted)
         {
-            if (updateCompleted.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (updateCompleted.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 await _client.LogEventAsync(updateCompleted.EventTag, updateCompleted.EventData).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -153,13 +153,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="downloadStarted">The event object</param>
         public async void Send(DownloadStarted downloadStarted)
         {
-            if (downloadStarted.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (downloadStarted.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 await _client.LogEventAsync(downloadStarted.EventTag, downloadStarted.EventData).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -174,13 +174,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="downloadCompleted">The event object</param>
         public async void Send(DownloadCompleted downloadCompleted)
         {
-            if (downloadCompleted.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (downloadCompleted.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 await _client.LogEventAsync(downloadCompleted.EventTag, downloadCompleted.EventData).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -195,13 +195,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="downloadFailed">The event object</param>
         public async void Send(DownloadFailed downloadFailed)
         {
-            if (downloadFailed.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (downloadFailed.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 await _client.LogEventAsync(downloadFailed.EventTag, downloadFailed.EventData).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -216,13 +216,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="biosUpdated">The event object</param>
         public async void Send(BiosUpdated biosUpdated)
         {
-            if (biosUpdated.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (biosUpdated.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 await _client.LogEventAsync(biosUpdated.EventTag, biosUpdated.EventData).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -237,13 +237,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="ringIdAssigned">The event object</param>
         public async void Send(RingIdAssigned ringIdAssigned)
         {
-            if (ringIdAssigned.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (ringIdAssigned.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 await _client.LogEventAsync(ringIdAssigned.EventTag, ringIdAssigned.EventData).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -258,13 +258,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="applicationHeartbeat">The event object</param>
         public async void Send(ApplicationHeartbeat applicationHeartbeat)
         {
-            if (applicationHeartbeat.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (applicationHeartbeat.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 await _client.LogEventAsync(applicationHeartbeat.EventTag, applicationHeartbeat.EventData).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -279,13 +279,13 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         /// <param name="applicationOneTimePing">The event object</param>
         public async void Send(ApplicationOneTimePing applicationOneTimePing)
         {
-            if (applicationOneTimePing.HasIncompleteData)
-            {
-                throw new MissingMemberException(IncompleteMessage);
-            }
-
             try
             {
+                if (applicationOneTimePing.HasIncompleteData)
+                {
+                    throw new MissingMemberException(IncompleteMessage);
+                }
+
                 await _client.LogEventAsync(applicationOneTimePing.EventTag, applicationOneTimePing.EventData).ConfigureAwait(false);
             }
             catch (Exception ex)
