@@ -33,9 +33,6 @@ using Torritix.Obviria.Verification;
 
 namespace Torritix.Obviria.Update.Operations
 {
-  using System.Threading.Tasks;
-  using Torritix.Obviria.Update.Plugin;
-
   internal abstract class UpdateOperation : Operation
   {
     private static readonly ILog _Logger = LogManager.GetLogger(typeof(UpdateOperation));
@@ -262,7 +259,7 @@ namespace Torritix.Obviria.Update.Operations
     {
       var applyResults = new List<UpdateComponentApplyResult>();
 
-      var downloadFailures = downloadResult.Where(results => results.Code != DownloadResultCode.Success).Select(result => result)
+      var downloadFailures = downloadResult.Where(results => results.Code != DownloadResultCode.Success)
         .ToList();
 
       if (downloadFailures.Count > 0)
@@ -357,7 +354,7 @@ namespace Torritix.Obviria.Update.Operations
           {
             PersistentPendingInstallUpdate.Update(selfUpdatePackages);
 
-            var selfUpdateInstalledReleaseIdSet = ServiceCfg.UpdateScheduler.SelfUpdateInstalledReleaseIdArray.Pipe(item => (string[])item).Pipe(item => item != null ? new HashSet<string>(item) : new HashSet<string>());
+            var selfUpdateInstalledReleaseIdSet = ServiceCfg.UpdateScheduler.SelfUpdateInstalledReleaseIdArray.Pipe(item => item != null ? new HashSet<string>(item) : new HashSet<string>());
 
             var selfUpdatePackagesNotInstalled = selfUpdatePackages.Where(item => !selfUpdateInstalledReleaseIdSet.Contains(item.ReleaseId)).ToList();
 
@@ -749,7 +746,7 @@ namespace Torritix.Obviria.Update.Operations
       if (package.Category == Category.Bios && string.IsNullOrEmpty(Settings.General.BIOSPassword) == false)
       {
         _Logger.Info(string.Format("ExecuteBiosFirmwareDup (attempt = {0}), arguments: {1} /p=********", attempt, argument));
-        var biosPassword = ((string)Settings.General.BIOSPassword).Replace("\"", "\\\"");
+        var biosPassword = Settings.General.BIOSPassword.Replace("\"", "\\\"");
         argument += $" /p=\"{biosPassword}\"";
       }
       else
@@ -789,12 +786,12 @@ namespace Torritix.Obviria.Update.Operations
         return updateInstallOrder;
       }
 
-      var updateComponentsWithDependencies = updatePackages.Where(update => update.HasDependency || update.IsDependency).ToList()
+      var updateComponentsWithDependencies = updatePackages.Where(update => update.HasDependency || update.IsDependency)
         .Where(update => update.ComponentType != ComponentType.Bios).ToList();
 
       // Roots are packages that are a dependency but have none of their own; each starts at order
       // 0 and is expanded upward.
-      var dependentUpdates = updateComponentsWithDependencies.Where(update => update.IsDependency).ToList().Where(update => !update.HasDependency).ToList();
+      var dependentUpdates = updateComponentsWithDependencies.Where(update => update.IsDependency).Where(update => !update.HasDependency).ToList();
 
       if (dependentUpdates.Count > 0)
       {
@@ -815,7 +812,7 @@ namespace Torritix.Obviria.Update.Operations
             {
               // A package reached from several roots keeps its highest order, so it installs after
               // every chain it requires.
-              updateInstallOrder = updateInstallOrder.Concat(dependencyUpdateOrder).GroupBy(updatePkg => updatePkg.Key).ToDictionary(updatePkg => updatePkg.Key, updateInstallOrder => updateInstallOrder.Max(order => order.Value));
+              updateInstallOrder = updateInstallOrder.Concat(dependencyUpdateOrder).GroupBy(updatePkg => updatePkg.Key).ToDictionary(orders => orders.Key, orders => orders.Max(order => order.Value));
             }
           }
         }
@@ -836,11 +833,11 @@ namespace Torritix.Obviria.Update.Operations
     {
       if (node?.Dependencies?.RequiredBy?.Count > 0)
       {
-        var parentDependcyUpdates = updatePackages.Where(updatePkg => node.Dependencies.RequiredBy.Any(parentDepComponent => parentDepComponent == updatePkg.Identifier)).ToList();
+        var parentDependencyUpdates = updatePackages.Where(updatePkg => node.Dependencies.RequiredBy.Any(parentDepComponent => parentDepComponent == updatePkg.Identifier)).ToList();
 
-        if (parentDependcyUpdates.Count > 0)
+        if (parentDependencyUpdates.Count > 0)
         {
-          foreach (var parentDepPackage in parentDependcyUpdates)
+          foreach (var parentDepPackage in parentDependencyUpdates)
           {
             if (!parentDepPackage.IsRebootRequiredToContinue)
             {
@@ -1044,14 +1041,14 @@ namespace Torritix.Obviria.Update.Operations
           Directory.CreateDirectory(Settings.General.PluginDownloadPath);
         }
 
-        var downloadedlList = new List<UpdateComponentDownloadResult>();
+        var downloadedList = new List<UpdateComponentDownloadResult>();
 
         if (packages.Any() == false)
         {
           var message = "No packages to download";
           _Logger.Info(message);
           _Logger.ActivityNormal(ApplicationName, message);
-          return downloadedlList;
+          return downloadedList;
         }
 
         var totalPackages = packages.Count;
@@ -1087,7 +1084,7 @@ namespace Torritix.Obviria.Update.Operations
               {
                 _Logger.Warn(string.Format("Download failed '{0}' [{1}]", package.Name, package.DownloadUri.AbsoluteUri));
                 _Logger.ActivityNormal(ApplicationName, $"Download failed '{package.Name}'.");
-                downloadedlList.Add(new UpdateComponentDownloadResult(DownloadResultCode.DownloadFailure, package));
+                downloadedList.Add(new UpdateComponentDownloadResult(DownloadResultCode.DownloadFailure, package));
                 result = UpdateOperationFileErrors.DownloadError;
                 platinumEventing.SendDownloadFailedEvent(result.ToString(), package.HashValue, package.File, package.FileSize.ToString(), package.ReleaseId, package.DownloadUri.AbsoluteUri);
                 continue;
@@ -1154,7 +1151,7 @@ namespace Torritix.Obviria.Update.Operations
               _Logger.Warn(message);
               _Logger.ActivityNormal(ApplicationName, message);
               File.Delete(fileLocal);
-              downloadedlList.Add(new UpdateComponentDownloadResult(resultCode, package));
+              downloadedList.Add(new UpdateComponentDownloadResult(resultCode, package));
 
               // Failure telemetry is only sent when a download happened in this run, not for
               // reused files.
@@ -1203,7 +1200,7 @@ namespace Torritix.Obviria.Update.Operations
                 package.SharedModules,
                 package.Certifications,
                 package.PluginId);
-              downloadedlList.Add(new UpdateComponentDownloadResult(DownloadResultCode.Success, newPackage));
+              downloadedList.Add(new UpdateComponentDownloadResult(DownloadResultCode.Success, newPackage));
             }
           }
         }
@@ -1221,7 +1218,7 @@ namespace Torritix.Obviria.Update.Operations
               var message = $"Downloading failed Plugin '{package.Description}'";
               _Logger.Warn(message);
               _Logger.ActivityNormal(ApplicationName, message);
-              downloadedlList.Add(new UpdateComponentDownloadResult(DownloadResultCode.DownloadFailure, package));
+              downloadedList.Add(new UpdateComponentDownloadResult(DownloadResultCode.DownloadFailure, package));
             }
           );
         }
@@ -1296,15 +1293,15 @@ namespace Torritix.Obviria.Update.Operations
                   message = $"Downloaded {group.RequestItemList.Count} files for Plugin '{group.Description}'";
                   _Logger.Info(message);
                   _Logger.ActivityNormal(ApplicationName, message);
-                  downloadedlList.Add(new UpdateComponentDownloadResult(DownloadResultCode.Success, package));
+                  downloadedList.Add(new UpdateComponentDownloadResult(DownloadResultCode.Success, package));
                 }
                 else if (verified == false)
                 {
-                  downloadedlList.Add(new UpdateComponentDownloadResult(DownloadResultCode.FileHashFailure, package));
+                  downloadedList.Add(new UpdateComponentDownloadResult(DownloadResultCode.FileHashFailure, package));
                 }
                 else
                 {
-                  downloadedlList.Add(new UpdateComponentDownloadResult(DownloadResultCode.DownloadFailure, package));
+                  downloadedList.Add(new UpdateComponentDownloadResult(DownloadResultCode.DownloadFailure, package));
                 }
               }
               else
@@ -1312,13 +1309,13 @@ namespace Torritix.Obviria.Update.Operations
                 var message = $"Downloading failed for Plugin '{package.Description}'";
                 _Logger.Warn(message);
                 _Logger.ActivityNormal(ApplicationName, message);
-                downloadedlList.Add(new UpdateComponentDownloadResult(DownloadResultCode.DownloadFailure, package));
+                downloadedList.Add(new UpdateComponentDownloadResult(DownloadResultCode.DownloadFailure, package));
               }
             }
           );
         }
 
-        return downloadedlList;
+        return downloadedList;
       }
       catch (Exception ex)
       {
@@ -1738,7 +1735,7 @@ namespace Torritix.Obviria.Update.Operations
           _CompletedStageWeights += StagesToPerform[i].Weight;
         }
 
-        overallCompletion = ((float)_CompletedStageWeights / (float)totalWeight);
+        overallCompletion = ((float)_CompletedStageWeights / totalWeight);
       }
       catch (Exception ex)
       {
@@ -1784,7 +1781,7 @@ namespace Torritix.Obviria.Update.Operations
         _Logger.Debug(string.Format("Update stage  [{0}]  Bytes [{1}/{2}]", ProgressState.Stage, ProgressState.BytesDownloaded, ProgressState.TotalBytesToDownload));
       }
 
-      UpdateStage((float)bytesDownloaded / (float)totalBytesToDownload, itemName, skipStageProcessing);
+      UpdateStage((float)bytesDownloaded / totalBytesToDownload, itemName, skipStageProcessing);
     }
 
     protected void UpdateStage(int currentItem, int totalItem, string itemName = null, bool skipStageProcessing = false)
@@ -1803,7 +1800,7 @@ namespace Torritix.Obviria.Update.Operations
       }
       // With totalItem of 0 the float division yields infinity or NaN; the guard in the float
       // overload keeps that out of Completion.
-      UpdateStage((float)currentItem / (float)totalItem, itemName, skipStageProcessing);
+      UpdateStage((float)currentItem / totalItem, itemName, skipStageProcessing);
     }
 
     protected void UpdateStage(float stageCompletion, string itemName = null, bool skipStageProcessing = false)
@@ -1879,7 +1876,7 @@ namespace Torritix.Obviria.Update.Operations
           _CompletedStageWeights += StagesToPerform[i].Weight;
         }
 
-        overallCompletion = ((float)_CompletedStageWeights / (float)totalWeight);
+        overallCompletion = ((float)_CompletedStageWeights / totalWeight);
       }
       catch (Exception ex)
       {
