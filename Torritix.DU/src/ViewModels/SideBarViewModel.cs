@@ -175,12 +175,12 @@ namespace Torritix.DU.ViewModels
             try
             {
                 string xmlHistoryContent = string.Empty;
-                var instancehandler = new InstanceHandler(App.AppInfo);
+                var instanceHandler = new InstanceHandler(App.AppInfo);
                 // The last argument, 3, is passed to the client call the same way in every service
                 // call here.
-                instancehandler.ExecuteClient((T) =>
+                instanceHandler.ExecuteClient(service =>
                 {
-                    using (System.IO.Stream result = T.GetUpdateHistory())
+                    using (System.IO.Stream result = service.GetUpdateHistory())
                     {
                         // The history stream is read as UTF-16 (Encoding.Unicode); another
                         // encoding would garble the XML or make parsing fail.
@@ -267,11 +267,11 @@ namespace Torritix.DU.ViewModels
         {
             try
             {
-                var instancehandler = new InstanceHandler(App.AppInfo);
+                var instanceHandler = new InstanceHandler(App.AppInfo);
 
-                instancehandler.ExecuteClient((T) =>
+                instanceHandler.ExecuteClient(service =>
                 {
-                    LastCheckForUpdates = T.GetLastCheck();
+                    LastCheckForUpdates = service.GetLastCheck();
                     _logger.Info("Last Check for Updates: " + LastCheckForUpdates.ToLongDateString());
                 }, 3);
             }
@@ -291,9 +291,9 @@ namespace Torritix.DU.ViewModels
             try
             {
                 var wmiHandler = new ServiceHandler<Torritix.Obviria.WindowsManagement.IComputerSystem>(Obviria.ServiceShell.Core.ServiceFactoryPool.Get("WindowsManagement.Principal"));
-                wmiHandler.ExecuteCommand((T) =>
+                wmiHandler.ExecuteCommand(service =>
                 {
-                    computerSystemDetails = T.Get();
+                    computerSystemDetails = service.Get();
                 }, 3);
                 // Returns null when the call fails or the service returns nothing; callers only
                 // log that case.
@@ -314,9 +314,9 @@ namespace Torritix.DU.ViewModels
             try
             {
                 var wmiHandler = new ServiceHandler<Torritix.Obviria.WindowsManagement.IWin32_BIOS>(Obviria.ServiceShell.Core.ServiceFactoryPool.Get("WindowsManagement.Principal"));
-                wmiHandler.ExecuteCommand((T) =>
+                wmiHandler.ExecuteCommand(service =>
                 {
-                    win32BIOSDetails = T.Get();
+                    win32BIOSDetails = service.Get();
                 }, 3);
                 return win32BIOSDetails;
             }
@@ -335,9 +335,9 @@ namespace Torritix.DU.ViewModels
             try
             {
                 var wmiHandler = new ServiceHandler<IWin32_SystemEnclosure>(Obviria.ServiceShell.Core.ServiceFactoryPool.Get("WindowsManagement.Principal"));
-                wmiHandler.ExecuteCommand((T) =>
+                wmiHandler.ExecuteCommand(service =>
                 {
-                    win32SystemEnclosureDetails = T.Get();
+                    win32SystemEnclosureDetails = service.Get();
                 }, 3);
                 return win32SystemEnclosureDetails;
             }
