@@ -107,8 +107,8 @@ namespace Torritix.Obviria.Update.Operations
 
                 // Single() throws unless WMI returns exactly one computer system; the catch turns
                 // that into a plain false.
-                var sms = ComputerSystem.GetInstances().Cast<ComputerSystem>().Single().Model;
-                Drivers = _DriverLibraryManifest.GetDriverReleases(_PackagePath, _Inventory, sms);
+                var model = ComputerSystem.GetInstances().Cast<ComputerSystem>().Single().Model;
+                Drivers = _DriverLibraryManifest.GetDriverReleases(_PackagePath, _Inventory, model);
                 if (Drivers == null || Drivers.Count <= 0)
                 {
                     errorMessage = "The driver package is not for this system.";
